@@ -43,7 +43,10 @@ namespace FSEventsApp.Library.Database
                 Directory.CreateDirectory(dir);
             }
 
-            db = new LiteDatabase(path);
+            // Shared mode closes the file after each operation. Under Mono a direct connection keeps
+            // the last page of each commit in its FileStream buffer, and a checkpoint that reads the
+            // log then fails, which ended ProcessQueue after a few hundred events.
+            db = new LiteDatabase(new ConnectionString { Filename = path, Connection = ConnectionType.Shared });
             events = db.GetCollection<VolumeEvent>(COLLECTION_NAME);
 
             // Index document using a document property
