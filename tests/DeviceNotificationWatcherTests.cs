@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using FSEventsApp.Library;
-using FSEventsApp.Library.Native;
 using FSEventsLibrary.Library;
 using Xunit;
 using static FSEventsApp.Library.Native.Notifications;
@@ -31,9 +30,9 @@ namespace FSEventsApp.Tests
             try
             {
                 Marshal.Copy(new byte[64], 0, data, 64);
-                Marshal.WriteInt32(data, 0, 56);            // dbch_size
+                Marshal.WriteInt32(data, 0, 56);              // dbch_size
                 Marshal.WriteInt32(data, 4, (int)deviceType); // dbch_devicetype
-                Marshal.WriteIntPtr(data, 16, handle);      // dbch_handle
+                Marshal.WriteIntPtr(data, 16, handle);        // dbch_handle
                 return handler(control, eventType, data, IntPtr.Zero);
             }
             finally
@@ -64,24 +63,7 @@ namespace FSEventsApp.Tests
         }
 
         [Fact]
-        public void EachRemovalStageRaisesItsEventForTheVolumeWhoseHandleItNames()
-        {
-            var watcher = new DeviceNotificationWatcher("test", new IntPtr(1));
-            using (var volume = new VolumeWatcher(new TestVolume()))
-            {
-                watcher.RegisterFileSystemNotifications(volume);
-                var raised = Watch(watcher, volume);
-
-                foreach (int stage in new[] { QUERY_REMOVE, QUERY_REMOVE_FAILED, REMOVE_COMPLETE })
-                {
-                    Assert.Equal(0, Control(watcher, SERVICE_CONTROL_DEVICEEVENT, stage, volume.FileSystemHandle));
-                }
-                Assert.Equal(new[] { "query remove", "query remove failed", "remove complete" }, raised);
-            }
-        }
-
-        [Fact]
-        public void OtherEventsTypesAndHandlesRaiseNothing()
+        public void EachRemovalStageRaisesItsEventForTheVolumeWhoseHandleItNamesAlone()
         {
             var watcher = new DeviceNotificationWatcher("test", new IntPtr(1));
             using (var volume = new VolumeWatcher(new TestVolume()))
@@ -93,6 +75,12 @@ namespace FSEventsApp.Tests
                 Control(watcher, SERVICE_CONTROL_DEVICEEVENT, QUERY_REMOVE, volume.FileSystemHandle + 1000);
                 Control(watcher, SERVICE_CONTROL_DEVICEEVENT, QUERY_REMOVE, volume.FileSystemHandle, DBTDEVTYP.DBT_DEVTYP_VOLUME);
                 Assert.Empty(raised);
+
+                foreach (int stage in new[] { QUERY_REMOVE, QUERY_REMOVE_FAILED, REMOVE_COMPLETE })
+                {
+                    Assert.Equal(0, Control(watcher, SERVICE_CONTROL_DEVICEEVENT, stage, volume.FileSystemHandle));
+                }
+                Assert.Equal(new[] { "query remove", "query remove failed", "remove complete" }, raised);
             }
         }
     }
