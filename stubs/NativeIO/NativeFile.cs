@@ -40,9 +40,9 @@ namespace IXDEFEN.NativeIO
 
 
 		/// <summary>
-		/// Opens an existing path for reading, as the only access and disposition that are named
-		/// ask. open() takes a directory as it is, and has no share modes; throws when the path
-		/// can't be opened.
+		/// Opens an existing path read-only, which is what FILE_GENERIC_READ and OpenExisting ask;
+		/// open() takes a directory as it is and has no share modes. Throws when the path can't be
+		/// opened.
 		/// </summary>
 		public static NativeFile OpenFile(String path, AccessFlags access, ShareFlags share, CreationDisposition disposition, FileAttributes attributes)
 		{
