@@ -156,8 +156,8 @@ namespace FSEventsApp
 
         private void OnFilterDriverMessageReceived(FilterDriverMessage msg)
         {
-            // Messages are delivered through Progress<T>, so this may run on a different thread
-            // from arrival and removal; the lock orders them.
+            // Messages are raised on the driver's reading thread, which differs from the threads
+            // of arrival and removal; the lock orders them.
             lock (volumes)
             {
                 VolumeWatcher volume;

@@ -19,7 +19,7 @@ namespace FSEventsApp.Tests
         /// <summary>
         /// Calls the handler that the watcher registered with RegisterServiceCtrlHandlerEx, as the
         /// service control manager would: device events carry a DEV_BROADCAST_HANDLE laid out as
-        /// Windows lays it out on 64 bits.
+        /// Windows lays it out on 64 bits, naming the registration's notification handle.
         /// </summary>
         internal static int Control(DeviceNotificationWatcher watcher, int control, int eventType = 0, IntPtr handle = default(IntPtr),
             DBTDEVTYP deviceType = DBTDEVTYP.DBT_DEVTYP_HANDLE)
@@ -32,7 +32,7 @@ namespace FSEventsApp.Tests
                 Marshal.Copy(new byte[64], 0, data, 64);
                 Marshal.WriteInt32(data, 0, 56);              // dbch_size
                 Marshal.WriteInt32(data, 4, (int)deviceType); // dbch_devicetype
-                Marshal.WriteIntPtr(data, 16, handle);        // dbch_handle
+                Marshal.WriteIntPtr(data, 24, handle);        // dbch_hdevnotify
                 return handler(control, eventType, data, IntPtr.Zero);
             }
             finally
@@ -67,8 +67,11 @@ namespace FSEventsApp.Tests
         {
             var watcher = new DeviceNotificationWatcher("test", new IntPtr(1));
             using (var volume = new VolumeWatcher(new TestVolume()))
+            using (var other = new VolumeWatcher(new TestVolume()))
             {
+                // Registered one after another, as volumes are at start.
                 watcher.RegisterFileSystemNotifications(volume);
+                watcher.RegisterFileSystemNotifications(other);
                 var raised = Watch(watcher, volume);
 
                 Control(watcher, SERVICE_CONTROL_DEVICEEVENT, (int)DBTDEVICE.DBT_DEVICEARRIVAL, volume.FileSystemHandle);
@@ -80,7 +83,8 @@ namespace FSEventsApp.Tests
                 {
                     Assert.Equal(0, Control(watcher, SERVICE_CONTROL_DEVICEEVENT, stage, volume.FileSystemHandle));
                 }
-                Assert.Equal(new[] { "query remove", "query remove failed", "remove complete" }, raised);
+                Control(watcher, SERVICE_CONTROL_DEVICEEVENT, REMOVE_COMPLETE, other.FileSystemHandle);
+                Assert.Equal(new[] { "query remove", "query remove failed", "remove complete", "other volume" }, raised);
             }
         }
     }
@@ -103,10 +107,18 @@ namespace FSEventsApp.Tests
             {
                 host.Start();
                 volume.AddEvents(VolumeEventDatabaseTests.Message(@"Docs\a.txt", 5, (ulong)EventRecordFlags.Created));
+                // Messages still queued when the volume is disposed are kept for the next flush.
+                VolumeWatcher watcher = ServiceHost.Field<Dictionary<string, VolumeWatcher>>(host.Service, "volumes").Values.Single();
+                foreach (int i in Enumerable.Range(0, 300))
+                {
+                    watcher.ProcessMessage(VolumeEventDatabaseTests.Message("queued" + i, 6, (ulong)EventRecordFlags.Created));
+                }
 
                 DeviceNotificationWatcherTests.Control(Watcher(host), SERVICE_CONTROL_STOP);
 
-                Assert.Equal("Docs/a.txt", Assert.Single(volume.ArchiveRecords()).Item1);
+                var archived = volume.ArchiveRecords();
+                Assert.Equal("Docs/a.txt", archived[0].Item1);
+                Assert.Equal(301, archived.Count + volume.Events().Count);
                 Assert.True(host.HasTraced("(" + volume.Name + ") - Volume Dismounted"));
                 Assert.False(host.Running);
                 Assert.True(host.HasTraced("Service Stopped"));

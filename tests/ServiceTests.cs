@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -10,6 +11,7 @@ namespace FSEventsApp.Tests
     public class ServiceTests
     {
         private const uint CREATED = (uint)EventRecordFlags.Created;
+        private const uint REMOVED = (uint)EventRecordFlags.Removed;
 
         [Fact]
         public void StartTakesTheListedMacVolumeAndIgnoresAnNtfsOne()
@@ -42,19 +44,33 @@ namespace FSEventsApp.Tests
             using (var host = new ServiceHost())
             {
                 host.Start();
-                TestVolume.Send(new[]
+                // Handling a create takes longer than the remove after it; the remove must wait,
+                // however many workers the thread pool has, as on a machine with more cores.
+                ThreadPool.SetMinThreads(8, 8);
+                var handled = new List<string>();
+                ServiceHost.Field<FilterDriver>(host.Service, "driver").OnFilterDriverMessageReceived += msg =>
+                {
+                    Thread.Sleep(msg.EventFlags == CREATED ? 10 : 0);
+                    lock (handled)
+                    {
+                        handled.Add(msg.PathAbsolute);
+                    }
+                };
+                var lines = new[]
                 {
                     volume.Line(@".fseventsd\0000000000000001", 2, CREATED),
-                    unknown.Line("elsewhere.txt", 3, CREATED),
-                    volume.Line(@"Docs\new.txt", 42, CREATED)
-                });
+                    unknown.Line("elsewhere.txt", 3, CREATED)
+                }
+                // A path created and then removed is dropped only when the two are handled in order.
+                .Concat(Enumerable.Range(0, 50).SelectMany(i => new[] { volume.Line(@"tmp\" + i, 4, CREATED), volume.Line(@"tmp\" + i, 4, REMOVED) }))
+                .Concat(new[] { volume.Line(@"Docs\new.txt", 42, CREATED), volume.Line(@"Docs\😀.txt", 43, CREATED) }).ToList();
+                TestVolume.Send(lines);
 
-                TestVolume.WaitFor(() => volume.Events().Count > 0);
-                // Messages are handed on through the thread pool in no set order: give the
-                // others time to arrive where they must not.
-                Thread.Sleep(500);
-                var evt = Assert.Single(volume.Events());
-                Assert.Equal(@"Docs\new.txt", evt.Path);
+                TestVolume.WaitFor(() => { lock (handled) { return handled.Count == lines.Count; } });
+                Assert.Equal(lines.Select(line => line.Split('\t')[0]), handled);
+                TestVolume.WaitFor(() => volume.Events().Any(e => e.Path == @"Docs\😀.txt"));
+                Assert.Equal(new[] { @"Docs\new.txt", @"Docs\😀.txt" }, volume.Events().Select(e => e.Path));
+                var evt = volume.Events()[0];
                 Assert.Equal(42UL, evt.NodeID);
                 Assert.Equal(EventRecordFlags.Created, evt.Flags);
             }

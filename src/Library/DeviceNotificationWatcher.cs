@@ -12,7 +12,7 @@ namespace FSEventsApp.Library
 {
 	/// <summary>
 	/// Receives service control events through its own handler and maps per-volume handle
-	/// notifications back to a VolumeWatcher by root directory handle.
+	/// notifications back to a VolumeWatcher by the notification handle of its registration.
 	/// </summary>
 	public class DeviceNotificationWatcher
 	{
@@ -26,8 +26,8 @@ namespace FSEventsApp.Library
 
 
 		/// <summary>
-		/// Keyed by the raw directory handle value recorded at registration. Device events carry
-		/// the same value in dbch_handle.
+		/// Keyed by the notification handle that the registration returned. Device events carry
+		/// the same value in dbch_hdevnotify.
 		/// </summary>
 		private readonly ConcurrentDictionary<IntPtr, VolumeWatcher> volumes = new ConcurrentDictionary<IntPtr, VolumeWatcher>();
 
@@ -69,6 +69,7 @@ namespace FSEventsApp.Library
 			Marshal.StructureToPtr(deviceInterface, pointer, true);
 
 			deviceEventHandle = RegisterDeviceNotification(serviceHandle, pointer, (int)Notifications.DBTDEVTYP.DBT_DEVTYP_DEVICEINTERFACE);
+			Marshal.FreeHGlobal(pointer);
 		}
 
 
@@ -87,8 +88,8 @@ namespace FSEventsApp.Library
 			// The trailing backslash is removed so the root directory itself is opened.
 			// BackupSemantics is required to open a handle to a directory.
 			String rootDirectoryPath = volume.RootDirectory.TrimEnd('\\');
-			// The handle closes when the using block ends. After that, the stored value serves
-			// only as a lookup key for dbch_handle in later events.
+			// The handle closes when the using block ends, so it does not hold the volume; the
+			// registration stays until it is unregistered.
 			using (NativeFile rootDirectory = NativeFile.OpenFile(rootDirectoryPath,
 						NativeFile.AccessFlags.FILE_GENERIC_READ,
 						NativeFile.ShareFlags.Read | NativeFile.ShareFlags.Write | NativeFile.ShareFlags.Delete,
@@ -105,11 +106,12 @@ namespace FSEventsApp.Library
 				Marshal.StructureToPtr(deviceInterface, pointer, true);
 
 				IntPtr handle = RegisterDeviceNotification(serviceHandle, pointer, (int)DEVICE_NOTIFY.DEVICE_NOTIFY_SERVICE_HANDLE);
+				Marshal.FreeHGlobal(pointer);
 				// Only a successful registration records the handle. A volume whose registration
 				// fails never gets removal events.
 				if (handle != IntPtr.Zero)
 				{
-					IntPtr fileSystemHandle = rootDirectory.Handle.DangerousGetHandle();
+					IntPtr fileSystemHandle = handle;
 					volume.FileSystemHandle = fileSystemHandle;
 					volumes.TryAdd(fileSystemHandle, volume);
 				}
@@ -168,7 +170,7 @@ namespace FSEventsApp.Library
 				{
 					var dv = (DEV_BROADCAST_HANDLE)(Marshal.PtrToStructure(eventData, typeof(DEV_BROADCAST_HANDLE)));
 
-					VolumeWatcher volume = GetVolumeFromHandle(dv.dbch_handle);
+					VolumeWatcher volume = GetVolumeFromHandle(dv.dbch_hdevnotify);
 					if (volume != null)
 					{
 						switch (eventType)

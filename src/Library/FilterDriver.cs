@@ -11,7 +11,7 @@ namespace FSEventsApp.Library
 {
 	/// <summary>
 	/// Connects to the filter's communication port and raises one event per received message,
-	/// delivered through Progress&lt;T&gt;.
+	/// on the reading thread and in the order the messages are read.
 	/// </summary>
 	public class FilterDriver
 	{
@@ -24,11 +24,10 @@ namespace FSEventsApp.Library
 
 		private SafeFileHandle communicationHandle;
 		/// <summary>
-		/// Progress&lt;T&gt; posts each report to the SynchronizationContext captured at
-		/// construction, or to the thread pool if there is none. Handlers therefore run off the
-		/// reading thread.
+		/// Raises each report on the reading thread, so a message is handled before the next one
+		/// is read.
 		/// </summary>
-		private Progress<FilterDriverMessage> Progress = new Progress<FilterDriverMessage>();
+		private SynchronousProgress<FilterDriverMessage> Progress = new SynchronousProgress<FilterDriverMessage>();
 		private Boolean listening = false;
 
 
@@ -137,6 +136,21 @@ namespace FSEventsApp.Library
 		private void OnMessageReceived(object sender, FilterDriverMessage msg)
 		{
 			OnFilterDriverMessageReceived?.Invoke(msg);
+		}
+
+
+		/// <summary>
+		/// Unlike Progress&lt;T&gt;, which posts each report to the thread pool when there is no
+		/// SynchronizationContext, this calls the handlers before Report returns.
+		/// </summary>
+		private class SynchronousProgress<T> : IProgress<T>
+		{
+			public event EventHandler<T> ProgressChanged;
+
+			public void Report(T value)
+			{
+				ProgressChanged?.Invoke(this, value);
+			}
 		}
 	}
 }

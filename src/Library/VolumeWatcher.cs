@@ -62,6 +62,7 @@ namespace FSEventsApp.Library
 		/// writes.
 		/// </summary>
 		private BlockingCollection<FilterDriverMessage> messageQueue = new BlockingCollection<FilterDriverMessage>();
+		private Task consumer;
 
 
 		public VolumeWatcher(IVolumeInfo volumeInfo)
@@ -97,7 +98,7 @@ namespace FSEventsApp.Library
 
 				// Started even if the GUID fails to parse; the consumer then drops every message
 				// because db is null.
-				Task.Run(ProcessQueue);
+				consumer = Task.Run(ProcessQueue);
 			}
 		}
 
@@ -203,9 +204,15 @@ namespace FSEventsApp.Library
 			if (disposing)
 			{
 				// Listening is turned off first so ProcessMessage stops adding before the queue is
-				// completed. An Add after completion throws and is caught there.
+				// completed. An Add after completion throws and is caught there. The consumer then
+				// moves what is queued into the database before the queue and the database go;
+				// WaitAny does not throw if it failed.
 				IsListeningForMessages = false;
 				messageQueue.CompleteAdding();
+				if (consumer != null)
+				{
+					Task.WaitAny(consumer);
+				}
 				messageQueue.Dispose();
 				db?.Dispose();
 			}

@@ -11,7 +11,7 @@ void *RegisterDeviceNotification(void *recipient, void *notificationFilter, int 
 	return (void *)__atomic_add_fetch(&lastHandle, 1, __ATOMIC_SEQ_CST);
 }
 
-/* UnregisterFileSystemNotifications hands this a directory handle too, so it neither frees nor reads what it gets. */
+/* Nothing is kept for a handle, so there is nothing to free. */
 uint32_t UnregisterDeviceNotification(void *handle)
 {
 	return 1;

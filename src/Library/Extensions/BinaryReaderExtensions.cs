@@ -7,8 +7,8 @@ namespace FSEventsApp.Library.Extensions
 	public static class BinaryReaderExtensions
 	{
 		/// <summary>
-		/// Reads two bytes per character until a NUL. If the stream ends first, First() throws on
-		/// the empty result.
+		/// Reads two bytes per UTF-16 code unit until a NUL, so both halves of a surrogate pair are
+		/// kept. If the stream ends first, indexing the short result throws.
 		/// </summary>
 		public static string ReadStringUTF16NullTerminated(this BinaryReader stream)
 		{
@@ -18,7 +18,7 @@ namespace FSEventsApp.Library.Extensions
 			{
 				byte[] bytes = stream.ReadBytes(2);
 
-				char character = Encoding.Unicode.GetChars(bytes).First();
+				char character = (char)(bytes[0] | bytes[1] << 8);
 				if (character == 0) break;
 				sb.Append(character);
 			}
