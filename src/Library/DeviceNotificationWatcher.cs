@@ -64,8 +64,7 @@ namespace FSEventsApp.Library
 			deviceInterface.dbcc_size = size;
 			deviceInterface.dbcc_devicetype = (int)Notifications.DBTDEVTYP.DBT_DEVTYP_DEVICEINTERFACE;
 
-			IntPtr pointer = default(IntPtr);
-			pointer = Marshal.AllocHGlobal(size);
+			IntPtr pointer = Marshal.AllocHGlobal(size);
 			Marshal.StructureToPtr(deviceInterface, pointer, true);
 
 			deviceEventHandle = RegisterDeviceNotification(serviceHandle, pointer, (int)Notifications.DBTDEVTYP.DBT_DEVTYP_DEVICEINTERFACE);
@@ -111,9 +110,8 @@ namespace FSEventsApp.Library
 				// fails never gets removal events.
 				if (handle != IntPtr.Zero)
 				{
-					IntPtr fileSystemHandle = handle;
-					volume.FileSystemHandle = fileSystemHandle;
-					volumes.TryAdd(fileSystemHandle, volume);
+					volume.FileSystemHandle = handle;
+					volumes.TryAdd(handle, volume);
 				}
 			}
 		}
