@@ -67,7 +67,7 @@ namespace FSEventsApp.Library
 			IntPtr pointer = Marshal.AllocHGlobal(size);
 			Marshal.StructureToPtr(deviceInterface, pointer, true);
 
-			deviceEventHandle = RegisterDeviceNotification(serviceHandle, pointer, (int)Notifications.DBTDEVTYP.DBT_DEVTYP_DEVICEINTERFACE);
+			deviceEventHandle = RegisterDeviceNotification(serviceHandle, pointer, (int)(DEVICE_NOTIFY.DEVICE_NOTIFY_SERVICE_HANDLE | DEVICE_NOTIFY.DEVICE_NOTIFY_ALL_INTERFACE_CLASSES));
 			Marshal.FreeHGlobal(pointer);
 		}
 
