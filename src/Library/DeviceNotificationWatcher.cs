@@ -95,14 +95,14 @@ namespace FSEventsApp.Library
 						NativeFile.CreationDisposition.OpenExisting,
 						NativeFile.FileAttributes.BackupSemantics))
 			{
-				DEV_BROADCAST_HANDLE deviceInterface = new DEV_BROADCAST_HANDLE();
-				int size = Marshal.SizeOf(deviceInterface);
-				deviceInterface.dbch_size = size;
-				deviceInterface.dbch_devicetype = (int)DBTDEVTYP.DBT_DEVTYP_HANDLE;
-				deviceInterface.dbch_handle = rootDirectory.Handle.DangerousGetHandle();
+				DEV_BROADCAST_HANDLE deviceHandle = new DEV_BROADCAST_HANDLE();
+				int size = Marshal.SizeOf(deviceHandle);
+				deviceHandle.dbch_size = size;
+				deviceHandle.dbch_devicetype = (int)DBTDEVTYP.DBT_DEVTYP_HANDLE;
+				deviceHandle.dbch_handle = rootDirectory.Handle.DangerousGetHandle();
 
 				IntPtr pointer = Marshal.AllocHGlobal(size);
-				Marshal.StructureToPtr(deviceInterface, pointer, true);
+				Marshal.StructureToPtr(deviceHandle, pointer, true);
 
 				IntPtr handle = RegisterDeviceNotification(serviceHandle, pointer, (int)DEVICE_NOTIFY.DEVICE_NOTIFY_SERVICE_HANDLE);
 				Marshal.FreeHGlobal(pointer);
@@ -166,9 +166,9 @@ namespace FSEventsApp.Library
 
 				if (hdr.dbcc_devicetype == (int)Notifications.DBTDEVTYP.DBT_DEVTYP_HANDLE)
 				{
-					var dv = (DEV_BROADCAST_HANDLE)(Marshal.PtrToStructure(eventData, typeof(DEV_BROADCAST_HANDLE)));
+					var deviceHandle = (DEV_BROADCAST_HANDLE)(Marshal.PtrToStructure(eventData, typeof(DEV_BROADCAST_HANDLE)));
 
-					VolumeWatcher volume = GetVolumeFromHandle(dv.dbch_hdevnotify);
+					VolumeWatcher volume = GetVolumeFromHandle(deviceHandle.dbch_hdevnotify);
 					if (volume != null)
 					{
 						switch (eventType)
