@@ -164,7 +164,7 @@ namespace FSEventsApp.Library
 				// before reading the full struct.
 				var hdr = (DEV_BROADCAST_HDR)(Marshal.PtrToStructure(eventData, typeof(DEV_BROADCAST_HDR)));
 
-				if (hdr.dbcc_devicetype == (int)Notifications.DBTDEVTYP.DBT_DEVTYP_HANDLE)
+				if (hdr.dbch_devicetype == (int)Notifications.DBTDEVTYP.DBT_DEVTYP_HANDLE)
 				{
 					var deviceHandle = (DEV_BROADCAST_HANDLE)(Marshal.PtrToStructure(eventData, typeof(DEV_BROADCAST_HANDLE)));
 

@@ -72,13 +72,13 @@ namespace FSEventsApp.Library.Native
 
 		/// <summary>
 		/// The common prefix of every DEV_BROADCAST structure, used to read the type before the
-		/// full structure. The dbcc_ names apply to any type.
+		/// full structure.
 		/// </summary>
 		public struct DEV_BROADCAST_HDR
 		{
-			public int dbcc_size;
-			public int dbcc_devicetype;
-			public int dbcc_reserved;
+			public int dbch_size;
+			public int dbch_devicetype;
+			public int dbch_reserved;
 		}
 
 		/// <summary>
