@@ -38,7 +38,7 @@ namespace FSEventsApp.Library.Native
         public static extern uint FilterGetMessage(
             SafeFileHandle hPort,
             IntPtr lpMessageBuffer,
-            uint dsMessageBufferSize,
+            uint dwMessageBufferSize,
             IntPtr lpOverlapped);  
 
 

@@ -115,7 +115,7 @@ namespace FSEventsApp.Library.Native
 		/// service status handle.
 		/// </summary>
 		[DllImport("user32.dll", SetLastError = true)]
-		public static extern IntPtr RegisterDeviceNotification(IntPtr IntPtr, IntPtr NotificationFilter, int Flags);
+		public static extern IntPtr RegisterDeviceNotification(IntPtr hRecipient, IntPtr NotificationFilter, int Flags);
 
 
 		[DllImport("user32.dll", CharSet = CharSet.Auto)]
