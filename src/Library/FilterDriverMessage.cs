@@ -31,13 +31,13 @@ namespace FSEventsApp.Library
 
 			PathAbsolute = path;
 
-			String[] breakUpBySlash = path.Split(':');
-			if (breakUpBySlash.Length > 1)
+			String[] breakUpByColon = path.Split(':');
+			if (breakUpByColon.Length > 1)
 			{
-				FinalPart = breakUpBySlash[breakUpBySlash.Length - 1];
+				FinalPart = breakUpByColon[breakUpByColon.Length - 1];
 			}
 
-			String[] components = breakUpBySlash[0].Split('\\');
+			String[] components = breakUpByColon[0].Split('\\');
 			FileName = components[components.Length - 1];
 
 			RootDirectory = components[3].ToLower();
