@@ -60,10 +60,10 @@ namespace FSEventsApp.Library.Database
                 var evt = events.FindOne(x => x.Path == msg.PathRelative);
                 if (evt != null)
                 {
-                    var f = (EventRecordFlags)msg.EventFlags;
+                    var flags = (EventRecordFlags)msg.EventFlags;
                     // A path created and then removed is dropped outright. Any other flags carried
                     // by the removing message are dropped with it.
-                    if (evt.Flags.HasFlag(EventRecordFlags.Created) && f.HasFlag(EventRecordFlags.Removed))
+                    if (evt.Flags.HasFlag(EventRecordFlags.Created) && flags.HasFlag(EventRecordFlags.Removed))
                     {
                         // event cancelled out
                         events.DeleteMany(x => x.Path == evt.Path);
@@ -72,7 +72,7 @@ namespace FSEventsApp.Library.Database
                     {
                         // Flags only accumulate, so a bit once set for a path stays set until the
                         // record is deleted. NodeID keeps the value from the first message.
-                        evt.Flags |= (EventRecordFlags)msg.EventFlags;
+                        evt.Flags |= flags;
                         events.Update(evt);
                     }
                 }
