@@ -80,10 +80,10 @@ namespace FSEventsApp.Library
 			fsevents = FSEvents.Load(RootDirectory, true);
 			if (fsevents != null)
 			{
-				String volumeGUID = VolumeFunctions.ExtractGuidFromString(volumeInfo.Name);
+				String volumeGuidString = VolumeFunctions.ExtractGuidFromString(volumeInfo.Name);
 				Guid volumeGuid = Guid.Empty;
 
-				if (Guid.TryParse(volumeGUID, out volumeGuid))
+				if (Guid.TryParse(volumeGuidString, out volumeGuid))
 				{
 					db = new VolumeEventDatabase(volumeGuid);
 					// Events left from an earlier session on this volume are written out before
