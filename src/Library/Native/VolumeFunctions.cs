@@ -14,7 +14,7 @@ namespace FSEventsApp.Library.Native
 		static extern UInt32 QueryDosDevice(String lpDeviceName, StringBuilder lpTargetPath, int ucchMax);
 
 
-		public static String GetDriveLetterFromVolumePath(String VolumePathToFind)
+		public static String GetDriveLetterFromVolumePath(String volumePathToFind)
 		{
 			ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_Volume");
 			foreach (ManagementObject volume in searcher.Get())
@@ -28,7 +28,7 @@ namespace FSEventsApp.Library.Native
 					foundPath = @"\\.\" + foundPath.Substring(@"\\?\".Length).TrimEnd('\\');
 				}
 
-				if (foundPath == VolumePathToFind)
+				if (foundPath == volumePathToFind)
 				{
 					object foundDriveLetter = volume["DriveLetter"];
 					if (foundDriveLetter != null)
@@ -54,8 +54,7 @@ namespace FSEventsApp.Library.Native
 			Int32 start = input.IndexOf('{');
 			Int32 end = input.IndexOf('}') + 1;
 
-			String result = input.Substring(0, end).Substring(start);
-			return result;
+			return input.Substring(0, end).Substring(start);
 		}
 
 
