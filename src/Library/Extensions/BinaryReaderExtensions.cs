@@ -10,13 +10,13 @@ namespace FSEventsApp.Library.Extensions
 		/// Reads two bytes per UTF-16 code unit until a NUL, so both halves of a surrogate pair are
 		/// kept. If the stream ends first, indexing the short result throws.
 		/// </summary>
-		public static string ReadStringUTF16NullTerminated(this BinaryReader stream)
+		public static string ReadStringUTF16NullTerminated(this BinaryReader reader)
 		{
 			var sb = new StringBuilder();
 
 			while (true)
 			{
-				byte[] bytes = stream.ReadBytes(2);
+				byte[] bytes = reader.ReadBytes(2);
 
 				char character = (char)(bytes[0] | bytes[1] << 8);
 				if (character == 0) break;
